@@ -221,11 +221,11 @@ namespace ExternalTool
             // Any nonzero exit code counts as failure, negative codes included.
             if (proc.ExitCode != 0)
             {
-                this.status = StatusType.Error;
+                Status = StatusType.Error;
             }
             else
             {
-                this.status = StatusType.Success;
+                Status = StatusType.Success;
             }
         }
 
@@ -286,8 +286,7 @@ namespace ExternalTool
         }
 
         /// <summary>
-        /// The setter raises ExecutionStatusUpdated, but SetStatusFromProcess writes the field
-        /// directly and raises no event.
+        /// The setter raises ExecutionStatusUpdated.
         /// </summary>
         public StatusType Status
         {

@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using Rendalor.MMD.CombiTest.PlugIn.Common;
 using Rendalor.MMD.CombiTest.PlugIn.Interfaces;
 using Rendalor.MMD.CombiTest.PlugIn.Interfaces.Datamodel;
-using Rendalor.MMD.CombiTest.PlugIn.Interfaces.Sequence;
 
 namespace ExternalTool
 {
