@@ -60,8 +60,12 @@ namespace ExternalTool
 
         public void Abort()
         {   
-            // Only sets a flag; the streaming loop kills the process on its next pass.
+            // Also kills a started process, so a ReadLine blocked on a silent tool returns.
             this.abort = true;
+            if (processDidStart && !process.HasExited)
+            {
+                process.Kill();
+            }
         }
 
         public void CleanUp()
@@ -84,11 +88,14 @@ namespace ExternalTool
             ProgressMessage = "Starting command...";
             
             processDidStart = false;
+            if (process != null)
+            {
+                process.Dispose();
+            }
             process = new Process();
             process.StartInfo = cmdInfo.ProcessStartInfo();
 
-            // The prior process object is replaced without being checked, and processDidStart
-            // stays false, so Finalize reports the tool as not started.
+            // processDidStart stays false, so Finalize reports the tool as not started.
             if (!process.Start())
             {
                 return false; // failed to start the process
@@ -193,8 +200,7 @@ namespace ExternalTool
                     if (this.cmdInfo.OutputToProgressWindow && !procExited) 
                     {
                         // Runs only after EndOfStream returned false, so ReadLine waits for a line
-                        // that will come or for the stream to close. While it blocks, a pending
-                        // abort is not acted on and the process is not killed.
+                        // that will come or for the stream to close, as Abort's kill closes it.
                         ConsoleOutput = new DiagnosticsMessage(Severity.Standard, process.StandardOutput.ReadLine());
                     }
 
@@ -310,6 +316,10 @@ namespace ExternalTool
         public void StopRequest()
         {
             abort = true;
+            if (processDidStart && !process.HasExited)
+            {
+                process.Kill();
+            }
         }
 
         public DiagnosticsMessage LastLogMessage
@@ -367,14 +377,16 @@ namespace ExternalTool
                     else
                     {
                         // The user is responsible for ensuring that the process finishes running before Finalize().
-                        // However, to be safe, we need to forcefully exit.
+                        // However, to be safe, we need to forcefully exit; the killed tool's exit code sets Status.
                         process.Kill();
+                        process.WaitForExit();
+                        SetStatusFromProcess(process);
                     }
 
                     // Output our final message to the output window.
                     if (Status != StatusType.Error)
                     {
-                        ConsoleOutput = new DiagnosticsMessage(Severity.Standard, string.Format("External Tool '" + cmdInfo.ToString() + "' Successful."));
+                        ConsoleOutput = new DiagnosticsMessage(Severity.Standard, string.Format("External Tool '{0}' Successful.", cmdInfo));
                     }
                     else
                     {
@@ -385,7 +397,7 @@ namespace ExternalTool
                 }
                 else
                 {
-                    ConsoleOutput = new DiagnosticsMessage(Severity.Standard, string.Format("External Tool '" + cmdInfo.ToString() + "' did not start."));
+                    ConsoleOutput = new DiagnosticsMessage(Severity.Standard, string.Format("External Tool '{0}' did not start.", cmdInfo));
                 }
             }
                    

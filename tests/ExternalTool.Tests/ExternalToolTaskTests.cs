@@ -182,6 +182,8 @@ namespace ExternalTool.Tests
                 System.Threading.Thread.Sleep(50);
             }
             Assert.False(IsRunning(processId));
+            Assert.Equal(StatusType.Error, task.Status);
+            Assert.NotEqual("External Tool '/bin/sh' Successful.", task.LastMessage.Message);
         }
 
         static bool IsRunning(int processId)
@@ -226,6 +228,22 @@ namespace ExternalTool.Tests
             Assert.True(task.Execute(0));
             Assert.Equal(StatusType.Stopped, task.Status);
             Assert.Equal("External tool process stopped.", task.LastMessage.Message);
+        }
+
+        [Fact]
+        public void AbortEndsSilentCommand()
+        {
+            ExternalToolTask task = Configure(CreateFactory(), "/bin/sh", "-c \"echo start; exec sleep 20\"", false);
+            System.Threading.ManualResetEvent started = new System.Threading.ManualResetEvent(false);
+            task.MessageUpdated += delegate { started.Set(); };
+            System.Threading.Thread run = new System.Threading.Thread(delegate () { task.Execute(0); });
+            run.Start();
+
+            Assert.True(started.WaitOne(5000));
+            System.Threading.Thread.Sleep(200);
+            task.Abort();
+            Assert.True(run.Join(5000));
+            Assert.Equal(StatusType.Stopped, task.Status);
         }
 
         [Fact]
