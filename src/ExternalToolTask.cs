@@ -315,11 +315,7 @@ namespace ExternalTool
 
         public void StopRequest()
         {
-            abort = true;
-            if (processDidStart && !process.HasExited)
-            {
-                process.Kill();
-            }
+            Abort();
         }
 
         public DiagnosticsMessage LastLogMessage
