@@ -167,14 +167,14 @@ namespace ExternalTool
         void ProcessStream()
         {
             bool killedProcess = false;
-            bool procExited = false;
+            bool outputEnded = false;
 
             try
             {
                 // Keeps looping until the process has exited and stdout reports end of stream, so
                 // output still buffered after exit is read. When output is not streamed,
-                // procExited is forced true and only HasExited ends the loop.
-                while ((!process.HasExited) || (!procExited))
+                // outputEnded is forced true and only HasExited ends the loop.
+                while ((!process.HasExited) || (!outputEnded))
                 {
                     Thread.Sleep(10);
 
@@ -182,11 +182,11 @@ namespace ExternalTool
                     {
                         if (this.cmdInfo.OutputToProgressWindow)
                         {
-                            procExited = process.StandardOutput.EndOfStream;
+                            outputEnded = process.StandardOutput.EndOfStream;
                         }
                         else
                         {
-                            procExited = true;
+                            outputEnded = true;
                         }
                     }
                     catch (InvalidOperationException) // will trigger if a closed process is monitored via a thread
@@ -197,7 +197,7 @@ namespace ExternalTool
                     }
 
                     // Readline will block indefinitely. Careful.
-                    if (this.cmdInfo.OutputToProgressWindow && !procExited) 
+                    if (this.cmdInfo.OutputToProgressWindow && !outputEnded) 
                     {
                         // Runs only after EndOfStream returned false, so ReadLine waits for a line
                         // that will come or for the stream to close, as Abort's kill closes it.
