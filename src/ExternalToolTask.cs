@@ -137,7 +137,7 @@ namespace ExternalTool
                 Status = StatusType.Stopped;
                 
                 ProgressMessage = "Stopped process.";
-                ConsoleOutput = new DiagnosticsMessage(Severity.Standard, string.Format("External tool process stopped."));
+                ConsoleOutput = new DiagnosticsMessage(Severity.Standard, "External tool process stopped.");
             }
             else if (!cmdInfo.WaitForFinalizeBeforeClosing || processIsComplete)
             {
